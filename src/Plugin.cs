@@ -273,8 +273,7 @@ namespace TakeItInsideMusic
 
         void Swap(AudioSource src, Playback state)
         {
-            bool wasPlaying = src.isPlaying;
-            if (!wasPlaying || src.clip == null || src.clip == song) return;
+            if (!src.isPlaying || src.clip == null || src.clip == song) return;
             state.Original = src.clip;
             // Loop is only ever lowered here, so a non-looping original at any swap is restored as
             // non-looping.
