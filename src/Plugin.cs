@@ -119,9 +119,9 @@ namespace TakeItInsideMusic
         void DiscoverRadios()
         {
             if (radioType == null) return;
-            foreach (UnityEngine.Object instance in FindObjectsOfType(radioType))
+            foreach (UnityEngine.Object found in FindObjectsOfType(radioType))
             {
-                Component component = instance as Component;
+                Component component = found as Component;
                 if (component != null && !radios.Contains(component))
                     radios.Add(component);
             }
