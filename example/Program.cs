@@ -27,10 +27,10 @@ Print("After the game quits:");
 void Print(string heading)
 {
     Console.WriteLine(heading);
+    ShopGainFilter[] filters = UnityEngine.Object.FindObjectsOfType<ShopGainFilter>();
     foreach (AudioSource source in sources)
     {
-        ShopGainFilter filter = UnityEngine.Object.FindObjectsOfType<ShopGainFilter>()
-            .FirstOrDefault(f => f.gameObject == source.gameObject);
+        ShopGainFilter filter = filters.FirstOrDefault(f => f.gameObject == source.gameObject);
         Console.WriteLine($"  {source.name}: clip {source.clip?.name}, loop {source.loop}, volume {source.volume:0.##}" +
             (filter == null ? "" : $", gain {filter.Gain:0.##}") + (source.isPlaying ? ", playing" : ", stopped"));
     }
